@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using System.Windows;
@@ -43,7 +44,7 @@ public partial class MainWindow : Window
             session = store.Load();
             store.Save(session);
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException)
         {
             MessageBox.Show("The saved session could not be opened safely. No existing session data has been changed.\n\n" + path + "\n\n" + e.Message,
                 "Unable to open session", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -252,8 +253,8 @@ public partial class MainWindow : Window
         // if archiving fails, nothing is committed.
         bool startingNext = session.IsEnded && type == EntryType.BuyIn;
         Session next = startingNext ? session.CreateNext() : session.Copy();
-        Entry entry = new(Guid.NewGuid(), type, value, DateTimeOffset.Now, CurrencyCode: foreign ? code : null,
-            EnteredAmount: foreign ? enteredValue : null, ConversionRateToAud: foreign ? rate : null);
+        Entry entry = new(Guid.NewGuid(), type, value, DateTimeOffset.Now, SourceCurrency: foreign ? code : null,
+            OriginalAmount: foreign ? enteredValue : null, AppliedRate: foreign ? rate : null);
         // With automatic timing on an open session, the first entry sets the start, and every new
         // entry clears any finish so the clock keeps running. Manual or ended timing is left
         // alone.

@@ -18,7 +18,7 @@ public sealed class SessionArchive(string directory)
         // One unreadable file stops the whole load. The file itself is left untouched.
         foreach (var file in Directory.EnumerateFiles(directory, "*.json"))
             try { sessions.Add(new SessionStore(file).Load()); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException)
             { throw new IOException("Could not read saved session " + Path.GetFileName(file) + ". The file has been preserved.\n" + ex.Message, ex); }
         // Newest first, with the Id breaking ties so the order is stable.
         return sessions.OrderByDescending(s => s.Started).ThenBy(s => s.Id).ToList();
