@@ -7,7 +7,8 @@ namespace PokerSessionTracker.Tests;
 /// </summary>
 public class JobTests
 {
-    internal static string TempPath(string name) => Path.Combine(Path.GetTempPath(), "pst-" + Guid.NewGuid().ToString("N"), name);
+    internal static string TempDir() => Path.Combine(Path.GetTempPath(), "pst-" + Guid.NewGuid().ToString("N"));
+    internal static string TempPath(string name) => Path.Combine(TempDir(), name);
 
     internal static readonly DateTimeOffset Start = new(2026, 3, 1, 19, 0, 0, TimeSpan.FromHours(11));
 
@@ -63,7 +64,7 @@ public class JobTests
     public void EndedSessionIsArchivedAndNextCarriesSettings()
     {
         var session = Played();
-        var archive = new SessionArchive(Path.GetDirectoryName(TempPath("x"))!);
+        var archive = new SessionArchive(TempDir());
 
         Assert.True(session.EndAt(Start.AddHours(2)));
         archive.Save(session);
@@ -94,7 +95,7 @@ public class JobTests
         Assert.Contains("\"Saved rate: AUD per 1 USD\",\"1.523456\"", lines);
         var header = Array.IndexOf(lines, "\"Type\",\"Amount (AUD)\",\"Time\",\"Original amount\",\"Applied rate (AUD per unit)\",\"Original currency\"");
         Assert.True(header > 0);
-        Assert.StartsWith("\"Buy-in\",\"$1,000.00\",\"2026-03-01 19:00:00 +11:00\",\"\",\"\",\"AUD\"", lines[header + 1]);
+        Assert.Equal("\"Buy-in\",\"$1,000.00\",\"2026-03-01 19:00:00 +11:00\",\"\",\"\",\"AUD\"", lines[header + 1]);
         Assert.Equal("\"Bounty\",\"$152.35\",\"2026-03-01 19:30:00 +11:00\",\"100.00\",\"1.523456\",\"USD\"", lines[header + 2]);
         Assert.StartsWith("\"Cash-out\",\"$1,200.50\"", lines[header + 3]);
     }

@@ -121,7 +121,7 @@ public class SessionArchiveTests
     [Fact]
     public void LoadAllReturnsNewestFirst()
     {
-        var archive = new SessionArchive(Path.GetDirectoryName(TempPath("x"))!);
+        var archive = new SessionArchive(TempDir());
         var older = Played();
         var newer = Played();
         newer.Id = Guid.NewGuid();
@@ -149,7 +149,7 @@ public class SessionArchiveTests
     }
 
     [Fact]
-    public void MissingFolderGivesEmptyList() => Assert.Empty(new SessionArchive(Path.GetDirectoryName(TempPath("x"))!).LoadAll());
+    public void MissingFolderGivesEmptyList() => Assert.Empty(new SessionArchive(TempDir()).LoadAll());
 }
 
 public class SummaryCsvAndTimeTests
