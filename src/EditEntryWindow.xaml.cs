@@ -15,7 +15,7 @@ public partial class EditEntryWindow : Window
         InitializeComponent();
         original = entry; save = saveEntry; this.session = session;
         RecordedTime.Text = "Local time · yyyy-MM-dd HH:mm:ss";
-        TimeInput.Text = entry.Time.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+        TimeInput.Text = entry.Time.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         TypeInput.SelectedValue = entry.Type.ToString();
         // Shows the originally typed foreign figure when there is one. Invariant culture always
         // uses a dot.
@@ -61,7 +61,7 @@ public partial class EditEntryWindow : Window
         }
         // The box shows whole seconds only, so untouched text keeps the stored Time rather than a
         // truncated re-parse.
-        if (TimeInput.Text == original.Time.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss")) time = original.Time;
+        if (TimeInput.Text == original.Time.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)) time = original.Time;
         // The USD-only fields are always cleared. The three currency fields are null when the
         // entry is AUD.
         var edited = original with { Time = time, Amount = amount, Type = Enum.Parse<EntryType>((string)TypeInput.SelectedValue),

@@ -11,10 +11,10 @@ public partial class TimingWindow : Window
     {
         InitializeComponent();
         save = saveTiming;
-        StartInput.Text = session.Started.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+        StartInput.Text = session.Started.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         // A running session is given the current time, so unticking Running leaves a usable
         // finish.
-        FinishInput.Text = (session.Finished ?? DateTimeOffset.Now).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+        FinishInput.Text = (session.Finished ?? DateTimeOffset.Now).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         Running.IsChecked = session.Finished is null;
     }
 
@@ -26,7 +26,7 @@ public partial class TimingWindow : Window
     /// <summary>
     /// Unticks Running so the finish just entered is the one saved.
     /// </summary>
-    private void NowClicked(object sender, RoutedEventArgs e) { Running.IsChecked = false; FinishInput.Text = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss"); }
+    private void NowClicked(object sender, RoutedEventArgs e) { Running.IsChecked = false; FinishInput.Text = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); }
 
     private void SaveClicked(object sender, RoutedEventArgs e)
     {
