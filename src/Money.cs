@@ -13,11 +13,11 @@ public static class Money
     /// Rounds to cents, halves away from zero. Example: 100 at 1.523456 is 152.3456, giving 152.35.
     /// Fails when the result rounds to zero or exceeds Maximum.
     /// </summary>
-    public static bool TryToAud(decimal usd, decimal? rate, out decimal aud)
+    public static bool TryToAud(decimal amount, decimal? rate, out decimal aud)
     {
         aud = 0;
-        if (usd <= 0 || usd > Maximum || rate is null or <= 0 or > 1000) return false;
-        aud = Math.Round(usd * rate.Value, 2, MidpointRounding.AwayFromZero);
+        if (amount <= 0 || amount > Maximum || rate is null or <= 0 or > 1000) return false;
+        aud = Math.Round(amount * rate.Value, 2, MidpointRounding.AwayFromZero);
         return aud > 0 && aud <= Maximum;
     }
 
