@@ -109,12 +109,12 @@ public partial class SessionsWindow : Window
         if (Chart is null) return;
         Chart.Children.Clear();
         // True for modes 2 and 3, which plot one point per session instead of per day.
-        var cumulative = GraphMode.SelectedIndex >= 2;
+        var perSession = GraphMode.SelectedIndex >= 2;
         var hourly = GraphMode.SelectedIndex == 3;
         GraphTitle.Text = hourly ? "HOURLY PROFIT / LOSS · AUD / HR" : "PROFIT / LOSS · AUD";
         // Hourly mode drops sessions without a finish time or an hourly value.
         var ordered = filtered.Where(s => !hourly || s.Finished is DateTimeOffset finished && s.HourlyAt(finished) is not null).OrderBy(s => s.Started).ToList();
-        var days = cumulative
+        var days = perSession
             ? ordered.Select(s => new DailyResult(s.Started.Date, hourly ? s.HourlyAt(s.Finished!.Value)!.Value : s.Profit, 0m, 1)).ToList()
             : SessionStats.Daily(filtered);
         double width = Chart.ActualWidth, height = Chart.ActualHeight;
@@ -169,7 +169,7 @@ public partial class SessionsWindow : Window
             point.Fill = values[i] > 0 ? Brushes.MediumSpringGreen : values[i] < 0 ? Brushes.LightCoral : Brushes.LightSkyBlue;
             // In per-session modes days was built from ordered in the same order, so ordered[i]
             // matches days[i].
-            point.ToolTip = cumulative && !cumulativeView
+            point.ToolTip = perSession && !cumulativeView
                 ? $"{ordered[i].DisplayName} · {ordered[i].DateText}\n{Money.Profit(days[i].Profit)} AUD{(hourly ? "/hr" : "")}"
                 : $"{days[i].Date:dd MMM yyyy} · {days[i].Sessions} sessions\nDaily: {Money.Profit(days[i].Profit)} AUD\nCumulative: {Money.Profit(days[i].Cumulative)} AUD";
             Chart.Children.Add(point);
