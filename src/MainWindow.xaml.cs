@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             box.ItemsSource = session.CurrencyCodes;
             box.SelectedItem = selected;
         }
-        UsdProfit.Text = session.GetRate(session.SelectedCurrency) is { } rate
+        SelectedRate.Text = session.GetRate(session.SelectedCurrency) is { } rate
             ? $"1 {session.SelectedCurrency} = {rate.AudPerUnit:0.######} AUD"
             : "Set foreign exchange rates with Currency rates";
         RefreshTiming();
