@@ -95,8 +95,7 @@ public partial class MainWindow : Window
         EntryHint.Text = !session.TrackBounties && session.Bounties > 0
             ? "Profit includes " + Money.Format(session.Bounties) + " in saved bounties"
             : "Totals in AUD · choose a currency for each entry";
-        Profit.Foreground = (Brush)new BrushConverter().ConvertFromString(
-            session.Profit > 0 ? "#53EFAD" : session.Profit < 0 ? "#FF637C" : "#F1F5FC")!;
+        Profit.Foreground = (Brush)new BrushConverter().ConvertFromString(session.ProfitColour)!;
         SessionDate.Text = session.Entries.Count == 0
             ? "Ready for first buy-in"
             : session.Started.ToLocalTime().ToString("dd MMM yyyy · HH:mm", System.Globalization.CultureInfo.GetCultureInfo("en-AU"));
