@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Security.Cryptography;
-using CancellationTokenSource = System.Threading.CancellationTokenSource;
 
 namespace PokerSessionTracker;
 
@@ -102,10 +101,10 @@ public partial class MiniProfitWindow : Window
 
     private void CoinClicked(object sender, RoutedEventArgs e)
     {
-        var used = CoinPanel.Visibility != Visibility.Visible;
-        CoinPanel.Visibility = used ? Visibility.Visible : Visibility.Collapsed;
-        CoinToggle.ToolTip = used ? "Close coin" : "Open shove / fold coin";
-        System.Windows.Automation.AutomationProperties.SetName(CoinToggle, used ? "Close coin" : "Open shove or fold coin");
+        var opened = CoinPanel.Visibility != Visibility.Visible;
+        CoinPanel.Visibility = opened ? Visibility.Visible : Visibility.Collapsed;
+        CoinToggle.ToolTip = opened ? "Close coin" : "Open shove / fold coin";
+        System.Windows.Automation.AutomationProperties.SetName(CoinToggle, opened ? "Close coin" : "Open shove or fold coin");
         ResizePanels();
     }
     private async void FlipClicked(object sender, RoutedEventArgs e) => await FlipCoinAsync();
