@@ -14,7 +14,7 @@ public partial class EditEntryWindow : Window
     {
         InitializeComponent();
         original = entry; save = saveEntry; this.session = session;
-        RecordedTime.Text = "Local time · yyyy-MM-dd HH:mm:ss";
+        TimeHint.Text = "Local time · yyyy-MM-dd HH:mm:ss";
         TimeInput.Text = entry.Time.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         TypeInput.SelectedValue = entry.Type.ToString();
         // Shows the originally typed foreign figure when there is one. Invariant culture always
